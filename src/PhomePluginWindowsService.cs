@@ -39,6 +39,8 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService
             // The service name becomes the class name, which here matches the name set in
             // InitializeComponent.
             this.ServiceName = this.GetType().Name;
+            Settings.GetInstance().LogFileLevelChanged += this.LogFileLevelChanged;
+            Settings.GetInstance().WindowsEventLogLevelChanged += this.WindowsEventLogLevelChanged;
             Logger.GetInstance().LogEvent(this.GetType().Name, LogLevel.INFO, "Starting Windows Service...");
         }
 
@@ -419,7 +421,14 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService
 
             // This asks the service control manager for up to 420000 ms, or 7 minutes, so that
             // closing the host and stopping the scheduler are not cut short.
-            this.RequestAdditionalTime(420000);
+            try
+            {
+                this.RequestAdditionalTime(420000);
+            }
+            catch (NotImplementedException)
+            {
+                // Mono's service host has no service control manager to ask, and stops the service when OnStop returns.
+            }
 
             // The host is closed before the scheduler stops, so no new service calls arrive while
             // jobs are shutting down.
