@@ -134,12 +134,13 @@ namespace Torritix.Services.Ph.Ome.Persistence
                     }
                 }
             }
+            List<PropertyInfo> columns = GetColumns(type);
             List<object> items = new List<object>();
             foreach (Dictionary<string, object> row in rows)
             {
                 object item = Activator.CreateInstance(type);
                 type.GetProperty("Id").SetValue(item, Convert.ToInt64(row["Id"]));
-                foreach (PropertyInfo property in GetColumns(type))
+                foreach (PropertyInfo property in columns)
                 {
                     object value = row[GetColumnName(property)];
                     if (value is DBNull)
@@ -163,7 +164,7 @@ namespace Torritix.Services.Ph.Ome.Persistence
                         property.SetValue(item, Convert.ChangeType(value, property.PropertyType, CultureInfo.InvariantCulture));
                     }
                 }
-                foreach (PropertyInfo property in GetColumns(type).Where((PropertyInfo column) => { return IsEncrypted(item, column) && column.GetValue(item) != null; }))
+                foreach (PropertyInfo property in columns.Where((PropertyInfo column) => { return IsEncrypted(item, column) && column.GetValue(item) != null; }))
                 {
                     property.SetValue(item, Decrypt((string)property.GetValue(item)));
                 }
