@@ -166,16 +166,18 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService
         }
 
         /// <summary>
-        /// Reads a value under HKLM by name and returns its string form. It throws if the key or
-        /// the value is missing, since there is no null check.
+        /// Reads a value under HKLM by name and returns its string form, or null when the value is
+        /// missing. It throws if the key is missing.
         /// </summary>
         public static string GetRegValue(string name)
         {
             RegistryKey rKey;
-            // The key is opened read-only and is never closed.
-            rKey = Registry.LocalMachine.OpenSubKey(PHOMERegKey);
-            Object o = rKey.GetValue(name);
-            return o.ToString();
+            // The key is opened read-only and is closed once the value is read.
+            using (rKey = Registry.LocalMachine.OpenSubKey(PHOMERegKey))
+            {
+                Object o = rKey.GetValue(name);
+                return o == null ? null : o.ToString();
+            }
         }
     }
 }

@@ -117,6 +117,10 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService
             CustomUIPsi.Arguments = "configureSecureUI";
             // The helper is started hidden and is not awaited. Its exit code is never checked.
             Process customUIProcess = Process.Start(CustomUIPsi);
+            if (customUIProcess != null)
+            {
+                customUIProcess.Dispose();
+            }
 
             myLogger.LogEvent(this.GetType().Name, LogLevel.INFO, "Loading device filters...");
             // These reads only force the singletons to load their filters before the service
@@ -173,8 +177,8 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService
                     Credential oldCredential = null;
                     DeviceType dt = new DeviceType { Name = "SWITCH", Description = "Switch" };
                     // The merged switch model takes its schedule policy from the POWERCONNECT
-                    // model.
-                    DeviceModel torritixNetworking = new DeviceModel { DeviceType = dt, Name = "DELLNETWORKING", SchedulePolicy = depre2.SchedulePolicy };
+                    // model, and has none when that model is absent.
+                    DeviceModel torritixNetworking = new DeviceModel { DeviceType = dt, Name = "DELLNETWORKING", SchedulePolicy = depre2 == null ? null : depre2.SchedulePolicy };
                     // A stored credential whose user name and password are both empty is treated
                     // as unreadable. It is dropped, and the flag makes the properties of that
                     // model be deleted later instead of moved.
@@ -194,7 +198,7 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService
                     // deleted.
                     if (depre1 == null || depre1.Credentials == null || depre2 == null || depre2.Credentials == null)
                     {
-                        torritixNetworking.Credentials = depre1.Credentials ?? depre2.Credentials;
+                        torritixNetworking.Credentials = (depre1 == null ? null : depre1.Credentials) ?? (depre2 == null ? null : depre2.Credentials);
                     }
                     else
                     {
@@ -279,7 +283,7 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService
                     // Mappings of a switch model whose credential was found unreadable are
                     // deleted. Otherwise they are repointed to the merged model. When both
                     // credentials were kept, those mappings were already deleted above.
-                    if (depre1.Credentials == null || depre2.Credentials == null)
+                    if (depre1 == null || depre1.Credentials == null || depre2 == null || depre2.Credentials == null)
                     {
                         foreach (var device in deviceModelPropertiesMapperList)
                         {
@@ -533,7 +537,10 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService
                 myLogger.LogEvent(this.GetType().Name, LogLevel.ERROR, "Error trying to start WCF service: " + ex.Message);
                 // Abort, not Close, is used because a host that failed to open cannot be closed
                 // gracefully.
-                myServiceHost.Abort();
+                if (myServiceHost != null)
+                {
+                    myServiceHost.Abort();
+                }
                 retVal = false;
             }
             return retVal;

@@ -26,7 +26,7 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService.Tests
             {
                 { "User", "winadmin" }, { "PW", "winpw" }, { "LinuxUser", "" }, { "LinuxPW", "ignored" }, { "ESXUser", "root" }, { "ESXPW", "esxpw" },
                 { "IDRAC_User", "idrac" }, { "IDRAC_PW", "idracpw" }, { "PC_Ethernet_User", "pcuser" }, { "PC_Ethernet_PW", "pcpw" },
-                { "PC_Ethernet_EnablePW", "enablepw" }, { "ProxyUserName", "proxyuser" }, { "ProxyPassword", "proxypw" }, { "ProxyPortNumber", "8080" },
+                { "PC_Ethernet_EnablePW", "enablepw" }, { "ProxyPassword", "proxypw" }, { "ProxyPortNumber", "8080" },
                 { "ProxyServerAddress", "proxy.example.com" }, { "ProxySettingsUsed", "0" }, { "ProxyUserAuthFlag", "yes" }
             };
             for (int i = 0; i < values.GetLength(0); i++)
@@ -45,6 +45,7 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService.Tests
             DeviceProperties enablePassword = myPersistenceManager.GetDeviceModelProperty(powerConnect, "EnablePassword");
             Assert.Equal("enablepw", enablePassword.Value);
             Assert.True(enablePassword.IsEncrypted);
+            Assert.Null(ApplicationSettings.ProxyUserName);
             Assert.Equal("proxy.example.com", ApplicationSettings.ProxyServerAddress);
             Assert.Equal("proxypw", PluginExtension.ConvertSecureStringToString(ApplicationSettings.ProxyPassword));
             Assert.False(ApplicationSettings.UseProxySettings);

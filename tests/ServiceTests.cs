@@ -122,5 +122,29 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService.Tests
             Assert.Equal("EqualLogic", overview.Model);
             Assert.Equal("EqualLogic Storage", overview.DeviceTypeDescription);
         }
+
+        /// <summary>
+        /// An older database may hold only one of the two switch models; the merged model takes that one's credential.
+        /// </summary>
+        [Theory]
+        [InlineData("FORCE10")]
+        [InlineData("POWERCONNECT")]
+        public void AnUpgradeWithOneSwitchModelMovesItsAssetsAndCredential(string present)
+        {
+            PersistenceManager pm = PersistenceManager.GetInstance();
+            DeviceModel switchModel = new DeviceModel { Name = present, Credentials = new Credential { UserName = present, Password = "secret" } };
+            pm.Update<DeviceModel>(switchModel);
+            pm.Update<Asset>(new Asset { ServiceTag = present, DeviceModel = switchModel });
+            TestEnvironment.SetRegistryValue("IsFreshInstall", "1");
+
+            TestEnvironment.RunService((PhomePluginWindowsService service) => { });
+
+            Asset asset = pm.Get<Asset>().Find((Asset item) => { return item.ServiceTag == present; });
+            Assert.Equal("DELLNETWORKING", asset.DeviceModel.Name);
+            Assert.Equal(present, asset.DeviceModel.Credentials.UserName);
+            Assert.Null(pm.FindDevicModelByName(present));
+            pm.Delete<Asset>(asset);
+            pm.Delete<DeviceModel>(asset.DeviceModel);
+        }
     }
 }
