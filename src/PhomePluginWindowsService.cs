@@ -167,38 +167,38 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService
                     List<AssetOverview> assetOverviewList = upgradeManager.Get<AssetOverview>();
                     List<DeviceModelPropertiesMapper> deviceModelPropertiesMapperList = upgradeManager.Get<DeviceModelPropertiesMapper>();
                     List<SerialNumberServiceTagMapper> serialNumberServiceTagMapperList = upgradeManager.Get<SerialNumberServiceTagMapper>();
-                    DeviceModel depre1 = deviceList.Find((DeviceModel item) => { return item.Name == "FORCE10"; });
-                    DeviceModel depre2 = deviceList.Find((DeviceModel item) => { return item.Name == "POWERCONNECT"; });
-                    DeviceModel depre3 = deviceList.Find((DeviceModel item) => { return item.Name == "NASAPPLIANCE"; });
-                    DeviceModel depre4 = deviceList.Find((DeviceModel item) => { return item.Name == "EQUALLOGIC"; });
+                    DeviceModel force10Model = deviceList.Find((DeviceModel item) => { return item.Name == "FORCE10"; });
+                    DeviceModel powerConnectModel = deviceList.Find((DeviceModel item) => { return item.Name == "POWERCONNECT"; });
+                    DeviceModel nasApplianceModel = deviceList.Find((DeviceModel item) => { return item.Name == "NASAPPLIANCE"; });
+                    DeviceModel equalLogicModel = deviceList.Find((DeviceModel item) => { return item.Name == "EQUALLOGIC"; });
                     bool isForce10CryptoIssue = false;
                     bool isPowerConnectCryptoIssue = false;
-                    bool isEqualLogicCredentialNull = false;
+                    bool isNasApplianceCredentialDropped = false;
                     Credential oldCredential = null;
                     DeviceType dt = new DeviceType { Name = "SWITCH", Description = "Switch" };
                     // The merged switch model takes its schedule policy from the POWERCONNECT
                     // model, and has none when that model is absent.
-                    DeviceModel torritixNetworking = new DeviceModel { DeviceType = dt, Name = "DELLNETWORKING", SchedulePolicy = depre2 == null ? null : depre2.SchedulePolicy };
+                    DeviceModel torritixNetworking = new DeviceModel { DeviceType = dt, Name = "DELLNETWORKING", SchedulePolicy = powerConnectModel == null ? null : powerConnectModel.SchedulePolicy };
                     // A stored credential whose user name and password are both empty is treated
                     // as unreadable. It is dropped, and the flag makes the properties of that
                     // model be deleted later instead of moved.
-                    if (depre1 != null && depre1.Credentials != null && string.IsNullOrEmpty(depre1.Credentials.UserName) && string.IsNullOrEmpty(depre1.Credentials.Password))
+                    if (force10Model != null && force10Model.Credentials != null && string.IsNullOrEmpty(force10Model.Credentials.UserName) && string.IsNullOrEmpty(force10Model.Credentials.Password))
                     {
-                        depre1.Credentials = null;
+                        force10Model.Credentials = null;
                         isForce10CryptoIssue = true;
                     }
-                    if (depre2 != null && depre2.Credentials != null && string.IsNullOrEmpty(depre2.Credentials.UserName) && string.IsNullOrEmpty(depre2.Credentials.Password))
+                    if (powerConnectModel != null && powerConnectModel.Credentials != null && string.IsNullOrEmpty(powerConnectModel.Credentials.UserName) && string.IsNullOrEmpty(powerConnectModel.Credentials.Password))
                     {
-                        depre2.Credentials = null;
+                        powerConnectModel.Credentials = null;
                         isPowerConnectCryptoIssue = true;
                     }
                     // If at most one of the two switch models still has a credential, the merged
                     // model inherits that one. Otherwise both credentials conflict, so the merged
                     // model gets none and the FORCE10 and POWERCONNECT property mappings are
                     // deleted.
-                    if (depre1 == null || depre1.Credentials == null || depre2 == null || depre2.Credentials == null)
+                    if (force10Model == null || force10Model.Credentials == null || powerConnectModel == null || powerConnectModel.Credentials == null)
                     {
-                        torritixNetworking.Credentials = (depre1 == null ? null : depre1.Credentials) ?? (depre2 == null ? null : depre2.Credentials);
+                        torritixNetworking.Credentials = (force10Model == null ? null : force10Model.Credentials) ?? (powerConnectModel == null ? null : powerConnectModel.Credentials);
                     }
                     else
                     {
@@ -219,17 +219,17 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService
                     // NASAPPLIANCE folds into EQUALLOGIC. Its credential moves only when
                     // EQUALLOGIC has none. Otherwise the NAS property mappings are deleted and the
                     // NAS credential is deleted at the end.
-                    if (depre3 != null && depre3.Credentials != null)
+                    if (nasApplianceModel != null && nasApplianceModel.Credentials != null)
                     {
-                        if (depre4 != null && depre4.Credentials == null)
+                        if (equalLogicModel != null && equalLogicModel.Credentials == null)
                         {
-                            depre4.Credentials = depre3.Credentials;
-                            upgradeManager.Update<DeviceModel>(depre4);
+                            equalLogicModel.Credentials = nasApplianceModel.Credentials;
+                            upgradeManager.Update<DeviceModel>(equalLogicModel);
                             foreach (var device in deviceModelPropertiesMapperList)
                             {
                                 if (device.DeviceModel.Name == "NASAPPLIANCE")
                                 {
-                                    device.DeviceModel = depre4;
+                                    device.DeviceModel = equalLogicModel;
                                     upgradeManager.Update<DeviceModelPropertiesMapper>(device);
                                 }
                             }
@@ -245,9 +245,9 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService
                                 }
 
                             }
-                            oldCredential = depre3.Credentials;
-                            depre3.Credentials = null;
-                            isEqualLogicCredentialNull = true;
+                            oldCredential = nasApplianceModel.Credentials;
+                            nasApplianceModel.Credentials = null;
+                            isNasApplianceCredentialDropped = true;
                         }
                     }
                     foreach (var asset in assetList)
@@ -261,7 +261,7 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService
                         }
                         if (asset.DeviceModel.Name == "NASAPPLIANCE")
                         {
-                            asset.DeviceModel = depre4;
+                            asset.DeviceModel = equalLogicModel;
                             upgradeManager.Update<Asset>(asset);
                         }
 
@@ -283,7 +283,7 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService
                     // Mappings of a switch model whose credential was found unreadable are
                     // deleted. Otherwise they are repointed to the merged model. When both
                     // credentials were kept, those mappings were already deleted above.
-                    if (depre1 == null || depre1.Credentials == null || depre2 == null || depre2.Credentials == null)
+                    if (force10Model == null || force10Model.Credentials == null || powerConnectModel == null || powerConnectModel.Credentials == null)
                     {
                         foreach (var device in deviceModelPropertiesMapperList)
                         {
@@ -326,29 +326,29 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService
                     }
                     // The old models are deleted only after every asset, mapper and serial-number
                     // record has been moved off them.
-                    if (depre1 != null)
+                    if (force10Model != null)
                     {
-                        upgradeManager.Delete<DeviceModel>(depre1);
+                        upgradeManager.Delete<DeviceModel>(force10Model);
                     }
-                    if (depre2 != null)
+                    if (powerConnectModel != null)
                     {
-                        upgradeManager.Delete<DeviceModel>(depre2);
+                        upgradeManager.Delete<DeviceModel>(powerConnectModel);
                     }
-                    if (depre3 != null)
+                    if (nasApplianceModel != null)
                     {
-                        upgradeManager.Delete<DeviceModel>(depre3);
+                        upgradeManager.Delete<DeviceModel>(nasApplianceModel);
                     }
                     // When both switch credentials survived, neither was given to the merged
                     // model, so both rows are removed. A single surviving credential is not
                     // deleted because the merged model now uses it.
-                    if (depre1 != null && depre1.Credentials != null && depre2 != null && depre2.Credentials != null)
+                    if (force10Model != null && force10Model.Credentials != null && powerConnectModel != null && powerConnectModel.Credentials != null)
                     {
-                        upgradeManager.Delete<Credential>(depre1.Credentials);
-                        upgradeManager.Delete<Credential>(depre2.Credentials);
+                        upgradeManager.Delete<Credential>(force10Model.Credentials);
+                        upgradeManager.Delete<Credential>(powerConnectModel.Credentials);
                     }
                     // oldCredential is set only on the path where EQUALLOGIC already had a
                     // credential. The NAS credential is then unused once its model is deleted.
-                    if (isEqualLogicCredentialNull)
+                    if (isNasApplianceCredentialDropped)
                     {
                        upgradeManager.Delete<Credential>(oldCredential);
                     }
