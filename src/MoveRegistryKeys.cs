@@ -53,40 +53,40 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService
             if (windowsModel.Credentials == null)
                 windowsModel.Credentials = new Credential();
 
-            string valueName = GetRegValue(UsernameStr);
+            string windowsUserName = GetRegValue(UsernameStr);
 
             // A missing or empty username skips that device entirely; the password is read only
             // after the username is known.
-            if (!string.IsNullOrEmpty(valueName))
+            if (!string.IsNullOrEmpty(windowsUserName))
             {
-                windowsModel.Credentials.UserName = valueName;
+                windowsModel.Credentials.UserName = windowsUserName;
                 windowsModel.Credentials.Password = GetRegValue(PasswordStr);
                 pm.Update<Credential>(windowsModel.Credentials);
                 pm.Update<DeviceModel>(windowsModel);
             }
             //linux creds
-            DeviceModel lModel = pm.FindDevicModelByName(CredentialTypes.Linux.ToString());
-            if (lModel.Credentials == null)
-                lModel.Credentials = new Credential();
+            DeviceModel linuxModel = pm.FindDevicModelByName(CredentialTypes.Linux.ToString());
+            if (linuxModel.Credentials == null)
+                linuxModel.Credentials = new Credential();
 
-            string valueName2 = GetRegValue(LinuxUsernameStr);
-            if (!string.IsNullOrEmpty(valueName2))
+            string linuxUserName = GetRegValue(LinuxUsernameStr);
+            if (!string.IsNullOrEmpty(linuxUserName))
             {
-                lModel.Credentials.UserName = valueName2;
-                lModel.Credentials.Password = GetRegValue(LinuxPasswordStr);
-                pm.Update<Credential>(lModel.Credentials);
-                pm.Update<DeviceModel>(lModel);
+                linuxModel.Credentials.UserName = linuxUserName;
+                linuxModel.Credentials.Password = GetRegValue(LinuxPasswordStr);
+                pm.Update<Credential>(linuxModel.Credentials);
+                pm.Update<DeviceModel>(linuxModel);
             }
             //esx creds
             DeviceModel esxModel = pm.FindDevicModelByName(CredentialTypes.VM.ToString());
             if (esxModel.Credentials == null)
                 esxModel.Credentials = new Credential();
 
-            string valueName4 = GetRegValue(ESXUsernameStr);
+            string esxUserName = GetRegValue(ESXUsernameStr);
 
-            if (!string.IsNullOrEmpty(valueName4))
+            if (!string.IsNullOrEmpty(esxUserName))
             {
-                esxModel.Credentials.UserName = valueName4;
+                esxModel.Credentials.UserName = esxUserName;
                 esxModel.Credentials.Password = GetRegValue(ESXPasswordStr);
                 pm.Update<Credential>(esxModel.Credentials);
                 pm.Update<DeviceModel>(esxModel);
@@ -96,39 +96,39 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService
             if (iDracModel.Credentials == null)
                 iDracModel.Credentials = new Credential();
 
-            string valueName5 = GetRegValue(IDrac7_UserNameStr);
+            string iDracUserName = GetRegValue(IDrac7_UserNameStr);
 
-            if (!string.IsNullOrEmpty(valueName5))
+            if (!string.IsNullOrEmpty(iDracUserName))
             {
-                iDracModel.Credentials.UserName = valueName5;
+                iDracModel.Credentials.UserName = iDracUserName;
                 iDracModel.Credentials.Password = GetRegValue(IDrac7_PasswordStr);
                 pm.Update<Credential>(iDracModel.Credentials);
                 pm.Update<DeviceModel>(iDracModel);
             }
             //powerconnect creds
-            DeviceModel pModel = pm.FindDevicModelByName(CredentialTypes.PowerConnect.ToString());
-            if (pModel.Credentials == null)
-                pModel.Credentials = new Credential();
+            DeviceModel powerConnectModel = pm.FindDevicModelByName(CredentialTypes.PowerConnect.ToString());
+            if (powerConnectModel.Credentials == null)
+                powerConnectModel.Credentials = new Credential();
 
-            string valueName3 = GetRegValue(PowerConnectEthernet_UserNameStr);
+            string powerConnectUserName = GetRegValue(PowerConnectEthernet_UserNameStr);
 
-            if (!string.IsNullOrEmpty(valueName3))
+            if (!string.IsNullOrEmpty(powerConnectUserName))
             {
-                pModel.Credentials.UserName = valueName3;
-                pModel.Credentials.Password = GetRegValue(PowerConnectEthernet_PasswordStr);
+                powerConnectModel.Credentials.UserName = powerConnectUserName;
+                powerConnectModel.Credentials.Password = GetRegValue(PowerConnectEthernet_PasswordStr);
                 // The enable password is saved as a separate encrypted device property, not as
                 // part of Credential, and a mapper row links it to the model.
-                DeviceProperties enablePasswordProp = pm.GetDeviceModelProperty(pModel, "EnablePassword");
+                DeviceProperties enablePasswordProp = pm.GetDeviceModelProperty(powerConnectModel, "EnablePassword");
                 if (enablePasswordProp == null)
                     enablePasswordProp = new DeviceProperties() { Name = "EnablePassword", IsEncrypted = true };
                 enablePasswordProp.Value = GetRegValue(PowerConnectEthernet_EnablePasswordStr);
 
-                DeviceModelPropertiesMapper mapper = pm.FindDevicePropertyMapper(pModel.Name);
+                DeviceModelPropertiesMapper mapper = pm.FindDevicePropertyMapper(powerConnectModel.Name);
                 if (mapper == null)
                     mapper = new DeviceModelPropertiesMapper();
                 // The mapper is set to the model and property again on every run, so an existing
                 // mapper is overwritten rather than duplicated.
-                mapper.DeviceModel = pModel;
+                mapper.DeviceModel = powerConnectModel;
                 mapper.DeviceProperty = enablePasswordProp;
                 // The property and mapper are updated before the credential and model, in that
                 // order.
@@ -136,8 +136,8 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService
                 pm.Update<DeviceModelPropertiesMapper>(mapper);
 
 
-                pm.Update<Credential>(pModel.Credentials);
-                pm.Update<DeviceModel>(pModel);
+                pm.Update<Credential>(powerConnectModel.Credentials);
+                pm.Update<DeviceModel>(powerConnectModel);
             }
 
             // Move proxy reg settings to local db
