@@ -49,24 +49,24 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService
         {
             #region Get the Network Service account. We dont hardcode the name, rather we get its well known SID, and from there we can get the domain and user name.
 
-            string adminUser, adminDomain;
+            string networkServiceUser, networkServiceDomain;
             // Network Service has no password, so an empty password with a service logon is
             // expected here.
-            string adminPassword = string.Empty;
+            string networkServicePassword = string.Empty;
 
             LogonType logonType = LogonType.Service;
 
-            SecurityIdentifier adminIdentity = new SecurityIdentifier(WellKnownSidType.NetworkServiceSid, null);
-            var adminAccount = adminIdentity.Translate(typeof(NTAccount)) as NTAccount;
-            adminDomain = adminAccount.ToString().Split('\\')[0];
-            adminUser = adminAccount.ToString().Split('\\')[1];
+            SecurityIdentifier networkServiceSid = new SecurityIdentifier(WellKnownSidType.NetworkServiceSid, null);
+            var networkServiceAccount = networkServiceSid.Translate(typeof(NTAccount)) as NTAccount;
+            networkServiceDomain = networkServiceAccount.ToString().Split('\\')[0];
+            networkServiceUser = networkServiceAccount.ToString().Split('\\')[1];
             
             #endregion
 
             IntPtr userToken = IntPtr.Zero;
             IntPtr userTokenDuplication = IntPtr.Zero;
 
-            bool res = LogonUser(adminUser, adminDomain, adminPassword,
+            bool res = LogonUser(networkServiceUser, networkServiceDomain, networkServicePassword,
                 logonType, LogonProvider.Default, out userToken);
             
             if (res)
@@ -82,8 +82,8 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService
                         // WindowsIdentity holds its own copy of the token handle, which is why the
                         // finally block below can close both raw handles once impersonation has
                         // started.
-                        WindowsIdentity _id = new WindowsIdentity(userTokenDuplication);
-                        _impersonationContext = _id.Impersonate();
+                        WindowsIdentity identity = new WindowsIdentity(userTokenDuplication);
+                        _impersonationContext = identity.Impersonate();
                     }
                     else
                     {
