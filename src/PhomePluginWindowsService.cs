@@ -817,10 +817,10 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService
                     }
                 }
                 // upload devices to server
-                string randomCronExpression1 = GenerateRandomCronStringForNonBusinessHour();
+                string deviceUploadCronExpression = GenerateRandomCronStringForNonBusinessHour();
                 // This reuses the instance created during setup, not a new one.
-                myScheduleManager.ScheduleTask(deviceUploadJob, randomCronExpression1);
-                myLogger.LogEvent(this.GetType().Name, LogLevel.INFO, string.Format("Added the Job to upload the devices to server {0}", randomCronExpression1));
+                myScheduleManager.ScheduleTask(deviceUploadJob, deviceUploadCronExpression);
+                myLogger.LogEvent(this.GetType().Name, LogLevel.INFO, string.Format("Added the Job to upload the devices to server {0}", deviceUploadCronExpression));
 
                 var dsaUpdateJobs = jobNames.FindAll((String dsaUpdateJob) => { return dsaUpdateJob.Contains(typeof(DSAUpdateJob).Name); });
 
@@ -854,8 +854,8 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService
                     }
                 }
                 //Validate Network Connectivity
-                var networkorkValidationJob = new NetworkValidationJob();
-                myScheduleManager.ScheduleTask(networkorkValidationJob, ConfigurationManager.AppSettings["NetworkValidationJobCron"]);
+                var validateNetworkJob = new NetworkValidationJob();
+                myScheduleManager.ScheduleTask(validateNetworkJob, ConfigurationManager.AppSettings["NetworkValidationJobCron"]);
                 myLogger.LogEvent(this.GetType().Name, LogLevel.INFO, string.Format("Added the Job to validate Network Connectivity  {0}", ConfigurationManager.AppSettings["NetworkValidationJobCron"]));
 
                 var emailNotificationForFailedDevicesJobStrings = jobNames.FindAll((String emailNotificationForFailedDevices) => { return emailNotificationForFailedDevices.Contains(typeof(EmailNotificationForFailedDevices).Name); });
@@ -908,31 +908,31 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService
                     this.myLogger.LogEvent(this.GetType().Name, LogLevel.ERROR, "Failed to delete ScheduleCollectAssetInventoryJob!");
             }
         }
-        // Despite its name, this is a cron string: daily at midnight.
-        var interval = "0 0 0 * * ?";
+        // This runs daily at midnight.
+        var cronExpression = "0 0 0 * * ?";
         this.myLogger.LogEvent(this.GetType().Name, LogLevel.INFO, "Adding Job to collect inventory every days.");
         var collectAssetInventoryJob = new CollectAssetInventoryJob();
-        this.myScheduleManager.ScheduleTask(collectAssetInventoryJob, interval);
+        this.myScheduleManager.ScheduleTask(collectAssetInventoryJob, cronExpression);
     }
 
         private void ScheduleUploadAssetInventoryJob()
     {
         List<string> jobNames = this.myScheduleManager.GetJobNames();
-        List<string> collectAssetInventoryJobs = jobNames.FindAll(test => { return test.Contains(typeof (UploadAssetInventoryJob).Name); });
-        if (collectAssetInventoryJobs != null && collectAssetInventoryJobs.Count > 0)
+        List<string> uploadAssetInventoryJobs = jobNames.FindAll(test => { return test.Contains(typeof (UploadAssetInventoryJob).Name); });
+        if (uploadAssetInventoryJobs != null && uploadAssetInventoryJobs.Count > 0)
         {
             this.myLogger.LogEvent(this.GetType().Name, LogLevel.INFO, "UploadAssetInventoryJob already exists in Scheduler. Rescheduling...");
-            foreach (string str in collectAssetInventoryJobs)
+            foreach (string str in uploadAssetInventoryJobs)
             {
                 if (!this.myScheduleManager.DeleteJob(str))
                     this.myLogger.LogEvent(this.GetType().Name, LogLevel.ERROR, "Failed to delete UploadAssetInventoryJob!");
             }
         }
         // This runs twice a day, at 03:00 and 15:00.
-        string cron_Expression = "0 0 3,15 1/1 * ? *";
+        string cronExpression = "0 0 3,15 1/1 * ? *";
         this.myLogger.LogEvent(this.GetType().Name, LogLevel.INFO, "Adding Job to upload inventory every days.");
         var uploadAssetInventoryJob = new UploadAssetInventoryJob();
-        this.myScheduleManager.ScheduleTask(uploadAssetInventoryJob, cron_Expression);
+        this.myScheduleManager.ScheduleTask(uploadAssetInventoryJob, cronExpression);
     }
 
 
