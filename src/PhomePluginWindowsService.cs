@@ -111,12 +111,12 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService
 
             myLogger.LogEvent(this.GetType().Name, LogLevel.INFO, "Verifying DIS virtual directory exists...");
             // InstallDir is concatenated directly, so it must end with a path separator.
-            string eActionFile = string.Format("{0}{1}", Settings.GetInstance().InstallDir, "Torritix.Services.PHome.CustomInstallActions.exe");
-            ProcessStartInfo CustomUIPsi = new ProcessStartInfo(eActionFile);
-            CustomUIPsi.WindowStyle = ProcessWindowStyle.Hidden;
-            CustomUIPsi.Arguments = "configureSecureUI";
+            string customInstallActionsFile = string.Format("{0}{1}", Settings.GetInstance().InstallDir, "Torritix.Services.PHome.CustomInstallActions.exe");
+            ProcessStartInfo customUIPsi = new ProcessStartInfo(customInstallActionsFile);
+            customUIPsi.WindowStyle = ProcessWindowStyle.Hidden;
+            customUIPsi.Arguments = "configureSecureUI";
             // The helper is started hidden and is not awaited. Its exit code is never checked.
-            Process customUIProcess = Process.Start(CustomUIPsi);
+            Process customUIProcess = Process.Start(customUIPsi);
             if (customUIProcess != null)
             {
                 customUIProcess.Dispose();
@@ -938,20 +938,20 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService
 
     private void SetDbAppSettings()
         {
-            string ditKey = "YOUR_PRODUCTION_API_KEY";
+            string apiKey = "YOUR_PRODUCTION_API_KEY";
             // Any URL containing "sit" also matches "sit2.", so test keys apply to every URL with
             // "sit" in it.
             if (Settings.GetInstance().PhoneHomeURL.Contains("dit.") || Settings.GetInstance().PhoneHomeURL.Contains("sit2.") || Settings.GetInstance().PhoneHomeURL.Contains("uat.") || Settings.GetInstance().PhoneHomeURL.Contains("sit"))
             {
-                ditKey = "YOUR_TEST_API_KEY";
+                apiKey = "YOUR_TEST_API_KEY";
                 // A non-empty NativeDitKey setting overrides the built-in test key, but only for
                 // these test URLs.
                 if (!string.IsNullOrEmpty(ConfigurationManager.AppSettings["NativeDitKey"]))
                 {
-                    ditKey = ConfigurationManager.AppSettings["NativeDitKey"];
+                    apiKey = ConfigurationManager.AppSettings["NativeDitKey"];
                 }
             }
-            ApplicationSettings.ETorritixAPIKey = PluginExtension.CreateSecureString(ditKey);
+            ApplicationSettings.ETorritixAPIKey = PluginExtension.CreateSecureString(apiKey);
             ApplicationSettings.GetInventoryRateMinutes = Convert.ToString(ConfigurationManager.AppSettings["GetInventoryJobRateMinutes"]);
             // The case expiry is always reset to 5 days at startup.
             ApplicationSettings.CaseExpireDays = "5";
