@@ -374,7 +374,6 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService
 
         private void ConfigureProxy()
         {
-            Settings mySettings = Settings.GetInstance();
             Logger myLogger = Logger.GetInstance();
 
             myLogger.LogEvent(this.GetType().Name, LogLevel.INFO, "Configuring proxy");
@@ -412,10 +411,7 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService
 
         private bool validateProxyData()
         {
-            Settings mySettings = Settings.GetInstance();
-            Logger myLogger = Logger.GetInstance();
-            bool retVal = true;
-            return retVal;
+            return true;
         }
 
         protected override void OnStop()
@@ -952,7 +948,7 @@ namespace Torritix.Services.Ph.Ome.PhomePluginWindowsService
                 }
             }
             ApplicationSettings.ETorritixAPIKey = PluginExtension.CreateSecureString(apiKey);
-            ApplicationSettings.GetInventoryRateMinutes = Convert.ToString(ConfigurationManager.AppSettings["GetInventoryJobRateMinutes"]);
+            ApplicationSettings.GetInventoryRateMinutes = ConfigurationManager.AppSettings["GetInventoryJobRateMinutes"];
             // The case expiry is always reset to 5 days at startup.
             ApplicationSettings.CaseExpireDays = "5";
         }
