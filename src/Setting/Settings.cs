@@ -13,6 +13,9 @@ namespace Torritix.Services.PHome.Setting
         private const string PHOMERegKey = @"SOFTWARE\Torritix\Torritix Integrated Support";
         private static Settings myInstance;
         private static readonly object myLock = new object();
+        // Mono's registry fails a read or write ("marked for deletion") when another thread closes the same key at
+        // that moment, so the setup thread and the jobs take turns.
+        private static readonly object myRegistryLock = new object();
 
         public event EventHandler LogFileLevelChanged;
         public event EventHandler WindowsEventLogLevelChanged;
@@ -123,18 +126,24 @@ namespace Torritix.Services.PHome.Setting
 
         private string GetValue(string name)
         {
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(PHOMERegKey))
+            lock (myRegistryLock)
             {
-                object value = key.GetValue(name);
-                return value == null ? null : value.ToString();
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(PHOMERegKey))
+                {
+                    object value = key.GetValue(name);
+                    return value == null ? null : value.ToString();
+                }
             }
         }
 
         private void SetValue(string name, string value)
         {
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(PHOMERegKey))
+            lock (myRegistryLock)
             {
-                key.SetValue(name, value ?? string.Empty);
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(PHOMERegKey))
+                {
+                    key.SetValue(name, value ?? string.Empty);
+                }
             }
         }
 
